@@ -13,7 +13,7 @@ internal class Program
         // Loads Terminal.Gui settings from every configuration location before the window starts.
         ConfigurationManager.Enable(ConfigLocations.All);
 
-        if(!OperatingSystem.IsWindows()) { Application.Create().Init("unix").Run<TUICloudWindow>().Dispose(); }
+        if(!OperatingSystem.IsWindows()) { Application.Create().Init("dotnet").Run<TUICloudWindow>().Dispose(); }
         else
         {
            // Windows consoles need UTF-8 set explicitly so titles with non-ASCII characters

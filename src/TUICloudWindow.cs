@@ -16,6 +16,7 @@ using Terminal.Gui.App;
 using Terminal.Gui.Drawing;
 using Terminal.Gui.Views;
 using Terminal.Gui.ViewBase;
+using ZalvoRix;
 
 class TUICloudWindow : Window { 
 
@@ -82,7 +83,7 @@ class TUICloudWindow : Window {
         Title = "ZalvoRix - Release v1.3.2 [ESC per chiudere]";
         BorderStyle = LineStyle.HeavyDashed;
 
-        Dim percentualeBase = Dim.Percent(20, DimPercentMode.ContainerSize);
+        Dim percentualeBase = Dim.Percent(20, DimPercentMode.ContentSize);
         int distanzaMinimaVerticale = 1;
         
         // lbl -------------
@@ -93,7 +94,7 @@ class TUICloudWindow : Window {
             BorderStyle = LineStyle.Heavy,
             X = Pos.Center() - Pos.Absolute(3),
             Y = Pos.Percent(20),
-            Width = Dim.Percent(34, DimPercentMode.ContainerSize),
+            Width = Dim.Percent(34, DimPercentMode.ContentSize),
             Height = Dim.Absolute(3)
         };
 
