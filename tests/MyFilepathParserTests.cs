@@ -1,0 +1,27 @@
+using ZalvoRix;
+
+namespace ZalvoRix.Tests;
+
+public class MyFilepathParserTests
+{
+    readonly MyFilepathParser parser = new();
+
+    [Fact]
+    public void TrimmaPercorsoFile_GivesTheFileName()
+    {
+        Assert.Equal("secondo.wav", parser.TrimmaPercorsoFile("/tmp/music/secondo.wav"));
+    }
+
+    [Fact]
+    public void TrimmaFile_GivesTheFolderWithItsSeparator()
+    {
+        Assert.Equal("/tmp/music/", parser.TrimmaFile("/tmp/music/secondo.wav"));
+    }
+
+    [Fact]
+    public void ConvertiFiletype_KeepsLinuxPathsAndTurnsWindowsPathsIntoThem()
+    {
+        Assert.Equal("/tmp/serata.json", parser.ConvertiFiletype("/tmp/serata.json"));
+        Assert.Equal("/music/serata.json", parser.ConvertiFiletype(@"C:\music\serata.json"));
+    }
+}
