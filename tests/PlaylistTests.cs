@@ -37,6 +37,18 @@ public class PlaylistTests
     }
 
     [Fact]
+    public void RemoveSongAt_First_LeavesNoPreviousOnTheNewHead()
+    {
+        var scaletta = Scaletta("A", "B", "C");
+
+        scaletta.RemoveSongAt(1);
+
+        Assert.Equal(["B", "C"], scaletta.DisplayList());
+        Assert.False(scaletta.FindPlayPrev("B"));
+        Assert.Null(scaletta.PlayPrev("B"));
+    }
+
+    [Fact]
     public void RemoveSongAt_MiddleAndLast_RelinkTheNeighbours()
     {
         var scaletta = Scaletta("A", "B", "C", "D");

@@ -100,8 +100,9 @@ public class Playlist
 
         if (posizione == 1)
         {
-            // The new head keeps its Prev pointing at the removed node.
+            // The new head drops its Prev, which pointed at the removed node.
             head = head!.Next;
+            if (head != null) head.Prev = null;
             Count--;
             return;
         }
