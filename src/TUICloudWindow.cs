@@ -1,4 +1,5 @@
 using SoundFlow.Backends.MiniAudio;
+using SoundFlow.Codecs.FFMpeg;
 using SoundFlow.Abstracts.Devices;
 using SoundFlow.Abstracts;
 using SoundFlow.Components;
@@ -82,6 +83,8 @@ class TUICloudWindow : Window {
     {
         Title = "ZalvoRix - Release v1.3.2 [ESC per chiudere]";
         BorderStyle = LineStyle.HeavyDashed;
+        // MiniAudio decodes wav, mp3 and flac only; FFmpeg adds the rest, .m4a among them.
+        engine.RegisterCodecFactory(new FFmpegCodecFactory());
 
         Dim percentualeBase = Dim.Percent(20, DimPercentMode.ContentSize);
         int distanzaMinimaVerticale = 1;
@@ -499,10 +502,13 @@ class TUICloudWindow : Window {
         }
 
         this.fileStream = File.OpenRead(percorso);
-        this.audioProvider = new StreamDataProvider(engine, fileStream);
 
         using (var audioFile = TagLib.File.Create(percorso))
         {
+            // The decoder is asked for float samples at the file's own channels and rate, as the
+            // player mixes floats whatever the file holds.
+            this.audioProvider = new StreamDataProvider(engine, new AudioFormat { Format = SampleFormat.F32, Channels = audioFile.Properties.AudioChannels, SampleRate = audioFile.Properties.AudioSampleRate }, fileStream);
+
             // trimmo minuti secondi durata
             this._tempoDurata = $"{audioFile.Properties.Duration.Minutes.ToString("D2")}:{audioFile.Properties.Duration.Seconds.ToString("D2")}";
 
