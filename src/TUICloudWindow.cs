@@ -555,6 +555,7 @@ class TUICloudWindow : Window {
             // rendo player utilizzabile
             btnRiproduciBrano.Enabled = true;
             Remove(lblSTOP);
+            Remove(lblLooping);
         }
 
         // Aspetto la fine della traccia e poi la distruggo
@@ -676,6 +677,7 @@ class TUICloudWindow : Window {
             this.pgbAvanzamentoMusica.Title = "00:00" + " - " + "00:00";
             this.pgbAvanzamentoMusica.Fraction = 0;
             Remove(lblSTOP);
+            Remove(lblLooping);
         }
     }
 
