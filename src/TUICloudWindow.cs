@@ -840,6 +840,8 @@ class TUICloudWindow : Window {
         this.dlbErrore.Add(lblMessaggioErrore);
 
         App.Run(this.dlbErrore);
+        // The dialog is reused, so its message goes with it and the next error shows alone.
+        this.dlbErrore.Remove(lblMessaggioErrore);
 
         // Result has a value only when a button closed the dialog.
         if (this.dlbErrore.Result.HasValue)
