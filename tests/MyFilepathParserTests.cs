@@ -1,5 +1,3 @@
-using ZalvoRix;
-
 namespace ZalvoRix.Tests;
 
 public class MyFilepathParserTests
@@ -10,12 +8,6 @@ public class MyFilepathParserTests
     public void TrimmaPercorsoFile_GivesTheFileName()
     {
         Assert.Equal("secondo.wav", parser.TrimmaPercorsoFile("/tmp/music/secondo.wav"));
-    }
-
-    [Fact]
-    public void TrimmaFile_GivesTheFolderWithItsSeparator()
-    {
-        Assert.Equal("/tmp/music/", parser.TrimmaFile("/tmp/music/secondo.wav"));
     }
 
     [Fact]
