@@ -79,6 +79,32 @@ public class PlaylistTests
     }
 
     [Fact]
+    public void RemoveLast_OnlySong_EmptiesTheList()
+    {
+        var scaletta = Scaletta("A");
+
+        scaletta.RemoveLast();
+
+        Assert.Empty(scaletta.DisplayList());
+        Assert.Null(scaletta.GetHead());
+    }
+
+    [Fact]
+    public void ReplaceSong_PutsTheNewSongInTheOldOnesPlace()
+    {
+        var scaletta = Scaletta("A", "B", "C");
+
+        scaletta.ReplaceSong(scaletta.FindSongByName("B")!, new Song("X", "", "00:10", "/m/X.mp3"));
+        Assert.Equal(["A", "X", "C"], scaletta.DisplayList());
+        Assert.Equal("/m/X.mp3", scaletta.PlayPrev("C"));
+        Assert.Equal("/m/A.mp3", scaletta.PlayPrev("X"));
+
+        scaletta.ReplaceSong(scaletta.GetHead()!, new Song("Y", "", "00:10", "/m/Y.mp3"));
+        Assert.Equal(["Y", "X", "C"], scaletta.DisplayList());
+        Assert.Equal("/m/Y.mp3", scaletta.PlayPrev("X"));
+    }
+
+    [Fact]
     public void SwapSong_ExchangesPlacesForDisplayAndNextPrevious()
     {
         var scaletta = Scaletta("A", "B", "C");

@@ -64,9 +64,10 @@ public class Playlist
     //RIMOZIONE CANZONI
     public void RemoveLast()
     {
-        // Needs at least two songs: with one, Prev is null and the next line throws.
+        // With one song, Prev is null and the list is left empty.
         tail = tail!.Prev;
-        tail!.Next = null;
+        if (tail != null) tail.Next = null;
+        else head = null;
         Count--;
     }
 
@@ -129,7 +130,7 @@ public class Playlist
     //REPLACE TITOLI
     public void ReplaceSong(Song canzone1, Song canzone2)
     {
-        // Compares node references, so both arguments must be nodes already linked in this list.
+        // Compares node references: canzone1 must be linked in this list, canzone2 takes its place.
         var curr = head;
 
         if (head == canzone1)
@@ -145,12 +146,15 @@ public class Playlist
 
         curr = head;
 
-        // Second pass relinks canzone1 after canzone2; Prev pointers are not updated here.
-        for (; curr!.Next != canzone2; curr = curr.Next)
+        // Second pass finds canzone2 and links it to canzone1's neighbours, which leaves the list.
+        for (; curr != canzone2; curr = curr!.Next)
         {
         }
 
-        curr.Next = canzone1;
+        curr.Next = canzone1.Next;
+        curr.Prev = canzone1.Prev;
+        if (curr.Next != null) curr.Next.Prev = curr;
+        else tail = curr;
     }
 
     //RICERCA TITOLI
