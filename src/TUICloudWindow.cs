@@ -523,18 +523,24 @@ class TUICloudWindow : Window {
                 this._titoloCanzone = audioFile.Tag.Title;
             }
 
-            // apro un device audio e gli do un formato dipendente dalla freq del brano in corso
+            // apro un device audio e gli do un formato dipendente dalla freq del brano in corso,
+            // con i suoi canali (FFmpeg non li converte), dopo aver chiuso quello del brano precedente
+            this.outputDevice?.Dispose();
             if (audioFile.Properties.AudioSampleRate == 44100)
             {
-                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Cd);
+                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Cd with { Channels = audioFile.Properties.AudioChannels });
             }
             else if (audioFile.Properties.AudioSampleRate == 48000)
             {
-                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Dvd);
+                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Dvd with { Channels = audioFile.Properties.AudioChannels });
             }
             else if (audioFile.Properties.AudioSampleRate == 96000)
             {
-                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Studio);
+                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Studio with { Channels = audioFile.Properties.AudioChannels });
+            }
+            else
+            {
+                this.outputDevice = engine.InitializePlaybackDevice(engine.PlaybackDevices.FirstOrDefault(x => x.IsDefault), AudioFormat.Cd with { Channels = audioFile.Properties.AudioChannels, SampleRate = audioFile.Properties.AudioSampleRate });
             }
 
             outputDevice.Start();
@@ -561,12 +567,16 @@ class TUICloudWindow : Window {
         // Aspetto la fine della traccia e poi la distruggo
         player.PlaybackEnded += delegate
         {
-            // PlaybackEnded can be raised more than once. The flag set inside RecuperaFinePlayer
-            // stops repeated advancing.
-            if (!giastop)
+            // PlaybackEnded comes on the audio thread, which cannot close its own device: the end
+            // is handled on the UI loop. It can be raised more than once. The flag set inside
+            // RecuperaFinePlayer stops repeated advancing.
+            App?.Invoke(() =>
             {
-                RecuperaFinePlayer(ref giastop);
-            }
+                if (!giastop)
+                {
+                    RecuperaFinePlayer(ref giastop);
+                }
+            });
         };
 
     }
