@@ -495,8 +495,8 @@ class TUICloudWindow : Window {
         // The flag is captured by the PlaybackEnded handler below. Each call to this method gets
         // its own copy, so the end-of-track logic runs at most once per loaded track.
         bool giastop = false;
-        //se è già in play, pauso prima di far partire il player
-        if (pausaPlay)
+        //se c'è già un player, in play o in pausa, lo fermo prima di far partire il nuovo
+        if (this.player is not null)
         {
             StopRiproduzione();
         }
