@@ -317,8 +317,10 @@ class TUICloudWindow : Window {
         dlbErrore.AddButton(new Button { Text = "Ok" });
 
         // bind
-        tmrRandom.Elapsed += (x, a) => AggiornaGrafico();
-        tmrTempoDiFine.Elapsed += (x, a) => AggiornaProgressbar();
+        // The timers tick on thread-pool threads; the views are changed on the UI loop, and a tick
+        // that reaches it after a pause or a stop is dropped.
+        tmrRandom.Elapsed += (x, a) => App?.Invoke(() => { if (tmrRandom.Enabled) AggiornaGrafico(); });
+        tmrTempoDiFine.Elapsed += (x, a) => App?.Invoke(() => { if (tmrTempoDiFine.Enabled) AggiornaProgressbar(); });
 
         // Apertura File: .mp3 .wav .m4a
         btnApriFile.Accepting += (x, a) => ApriFileEAggiungiAScaletta();
@@ -594,7 +596,7 @@ class TUICloudWindow : Window {
         {
             if (!this.player.IsLooping)
             {
-                Task.Delay(200);
+                Task.Delay(200).Wait();
                 if(ScalettaMusicale.FindPlayNext(_titoloCanzone))
                 {
                     PlayVocePlaylistSuccessiva();
