@@ -512,7 +512,7 @@ class TUICloudWindow : Window {
             this.audioProvider = new StreamDataProvider(engine, new AudioFormat { Format = SampleFormat.F32, Channels = audioFile.Properties.AudioChannels, SampleRate = audioFile.Properties.AudioSampleRate }, fileStream);
 
             // trimmo minuti secondi durata
-            this._tempoDurata = $"{audioFile.Properties.Duration.Minutes.ToString("D2")}:{audioFile.Properties.Duration.Seconds.ToString("D2")}";
+            this._tempoDurata = $"{((int)audioFile.Properties.Duration.TotalMinutes).ToString("D2")}:{audioFile.Properties.Duration.Seconds.ToString("D2")}";
 
             // setto artista e titolo
             this._nomeArtista = audioFile.Tag.FirstPerformer;
