@@ -1026,21 +1026,31 @@ class TUICloudWindow : Window {
             {
                 return;
             }
-            // sostituiamo la playlist corrente con quella aperta da file
-            var scaletta = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.Nodes.JsonObject>(testoLetto);
-            
-            // settiamo nome playlist caricata
-            this._titoloScaletta = scaletta["NomeScaletta"].ToString();
-
-            // Recupero l'array delle canzoni
-            var listaJsonCanzoni = scaletta["Canzoni"].AsArray();
-            foreach (var songNode in listaJsonCanzoni)
+            try
             {
-                // Deserializza ogni nodo (che ora è un oggetto con titolo, durata, percorso) in un Song
-                Song canzone = System.Text.Json.JsonSerializer.Deserialize<Song>(songNode);
+                // sostituiamo la playlist corrente con quella aperta da file
+                var scaletta = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.Nodes.JsonObject>(testoLetto);
+            
+                // settiamo nome playlist caricata
+                this._titoloScaletta = scaletta["NomeScaletta"].ToString();
+
+                // Recupero l'array delle canzoni
+                var listaJsonCanzoni = scaletta["Canzoni"].AsArray();
+                foreach (var songNode in listaJsonCanzoni)
+                {
+                    // Deserializza ogni nodo (che ora è un oggetto con titolo, durata, percorso) in un Song
+                    Song canzone = System.Text.Json.JsonSerializer.Deserialize<Song>(songNode);
                 
-                scalettaLetta.AddSong(canzone);
-                titoliDaReturnare.Add(canzone.Titolo);
+                    scalettaLetta.AddSong(canzone);
+                    titoliDaReturnare.Add(canzone.Titolo);
+                }
+            }
+            catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException or NullReferenceException)
+            {
+                // Not a playlist as SalvaScaletta writes it: the open one stays, under its own name.
+                this._titoloScaletta = this.lblTitoloPlaylist.Text;
+                GeneraErrore("Errore: Il file aperto non è una scaletta valida. E' un file .json?");
+                return;
             }
 
             // Both lists are replaced together, so index-based operations stay aligned.
