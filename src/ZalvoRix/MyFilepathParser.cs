@@ -10,9 +10,9 @@ public class MyFilepathParser()
         if (OperatingSystem.IsWindows())
         {
             final = path.Replace('/', '\\');
-            // Only prepends "C:" when no "C:" appears anywhere, so "\music\a.mp3" becomes
-            // "C:\music\a.mp3".
-            if (!final.Contains("C:")) final = "C:" + final;
+            // Only prepends "C:" when no drive appears, so "\music\a.mp3" becomes
+            // "C:\music\a.mp3" and "D:\music\a.mp3" stays.
+            if (!final.Contains(':')) final = "C:" + final;
         }
 
         if (OperatingSystem.IsLinux())
