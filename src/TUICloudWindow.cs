@@ -468,7 +468,15 @@ class TUICloudWindow : Window {
         if (openDialog.FilePaths.Count > 0)
         {
             _percorsoFile = openDialog.FilePaths[0];
-            RiproduciBranoSalvato(_percorsoFile);
+            try
+            {
+                RiproduciBranoSalvato(_percorsoFile);
+            }
+            catch (Exception e) when (e is TagLib.UnsupportedFormatException or TagLib.CorruptFileException)
+            {
+                GeneraErrore("Errore: il file scelto non è un brano .mp3, .wav o .m4a.");
+                return;
+            }
             // This must run after RiproduciBranoSalvato, because that call fills _titoloCanzone,
             // _nomeArtista and _tempoDurata from the file's tags. The new Song is built from those
             // values.
@@ -501,6 +509,13 @@ class TUICloudWindow : Window {
         if (this.player is not null)
         {
             StopRiproduzione();
+        }
+        // A track moved or deleted since it joined the list is not played. The stop above comes
+        // first, so no timer keeps the UI loop busy while the error dialog waits for its Ok.
+        if (!File.Exists(percorso))
+        {
+            GeneraErrore("Errore: brano non trovato in " + percorso);
+            return;
         }
 
         this.fileStream = File.OpenRead(percorso);
