@@ -470,7 +470,8 @@ class TUICloudWindow : Window {
             _percorsoFile = openDialog.FilePaths[0];
             try
             {
-                RiproduciBranoSalvato(_percorsoFile);
+                // A path typed in the dialog may name no file: it joins no list.
+                if (!RiproduciBranoSalvato(_percorsoFile)) return;
             }
             catch (Exception e) when (e is TagLib.UnsupportedFormatException or TagLib.CorruptFileException)
             {
@@ -500,7 +501,7 @@ class TUICloudWindow : Window {
         }
     }
 
-    void RiproduciBranoSalvato(string percorso)
+    bool RiproduciBranoSalvato(string percorso)
     {
         // The flag is captured by the PlaybackEnded handler below. Each call to this method gets
         // its own copy, so the end-of-track logic runs at most once per loaded track.
@@ -515,7 +516,7 @@ class TUICloudWindow : Window {
         if (!File.Exists(percorso))
         {
             GeneraErrore("Errore: brano non trovato in " + percorso);
-            return;
+            return false;
         }
 
         this.fileStream = File.OpenRead(percorso);
@@ -596,6 +597,7 @@ class TUICloudWindow : Window {
             });
         };
 
+        return true;
     }
 
     /// <summary>
