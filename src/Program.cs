@@ -1,7 +1,5 @@
 using System.Text;
-using Terminal.Gui;
 using Terminal.Gui.App;
-using ZalvoRix;
 using Terminal.Gui.Configuration;
 
 
