@@ -25,7 +25,7 @@ class TUICloudWindow : Window {
 
     // ------------------------------------------------------- CONTROLLI ---------------------------------- //
     //bottoni
-    bool pausaPlay = false;
+    bool inRiproduzione = false;
     View lblTitoloCanzone;
     View lblTitoloPlaylist;
     Button btnRiproduciBrano;
@@ -357,9 +357,8 @@ class TUICloudWindow : Window {
         // Play/Pause
         btnPlay.Accepting += (x, a) =>
         {
-            // pausaPlay is true while audio is playing, despite its name. The button therefore
-            // resumes when it is false and pauses when it is true.
-            if (!pausaPlay)
+            // The button resumes when nothing is playing and pauses while audio plays.
+            if (!inRiproduzione)
             {
                 AvviaRiproduzione();
                 // The "IN PAUSA" banner is shown only between a pause and the next resume.
@@ -656,7 +655,7 @@ class TUICloudWindow : Window {
             player.Volume = this._audioVolume;
             player.Play();
             lblTitoloCanzone.Text = this._titoloCanzone;
-            this.pausaPlay = true;
+            this.inRiproduzione = true;
             // Both timers run only while playing. They fire on thread-pool threads, not on the UI
             // loop.
             this.tmrRandom.Enabled = true;
@@ -669,7 +668,7 @@ class TUICloudWindow : Window {
         if (this.player is not null)
         {
             player.Pause();
-            this.pausaPlay = false;
+            this.inRiproduzione = false;
             this.tmrRandom.Enabled = false;
             this.tmrTempoDiFine.Enabled = false;
         }
@@ -689,11 +688,11 @@ class TUICloudWindow : Window {
             player.Dispose();
             // The title is reset only if something was playing. A stop while paused keeps the
             // current title shown.
-            if (pausaPlay)
+            if (inRiproduzione)
             {
                 lblTitoloCanzone.Text = _titoloCanzone = "nessuna canzone";
             }
-            pausaPlay = false;
+            inRiproduzione = false;
             player.IsLooping = false;
             this.tmrRandom.Enabled = false;
             this.tmrTempoDiFine.Enabled = false;
