@@ -30,7 +30,7 @@ class TUICloudWindow : Window {
     View lblTitoloPlaylist;
     Button btnRiproduciBrano;
     ListView lstListaBrani;
-    View lblSTOP;
+    View lblInPausa;
     Dialog dlbErrore;
 
     // lettori audio
@@ -277,7 +277,7 @@ class TUICloudWindow : Window {
             Y = Pos.Bottom(pgbAvanzamentoMusica) + Pos.Absolute(distanzaMinimaVerticale),
         };
 
-        lblSTOP = new View
+        lblInPausa = new View
         {
             Text = "IN PAUSA",
             TextAlignment = Alignment.Center,
@@ -362,12 +362,12 @@ class TUICloudWindow : Window {
             {
                 AvviaRiproduzione();
                 // The "IN PAUSA" banner is shown only between a pause and the next resume.
-                Remove(lblSTOP);
+                Remove(lblInPausa);
             }
             else
             {
                 PausaRiproduzione();
-                Add(lblSTOP);
+                Add(lblInPausa);
             }
         };
 
@@ -572,7 +572,7 @@ class TUICloudWindow : Window {
 
             // rendo player utilizzabile
             btnRiproduciBrano.Enabled = true;
-            Remove(lblSTOP);
+            Remove(lblInPausa);
             Remove(lblLooping);
         }
 
@@ -699,7 +699,7 @@ class TUICloudWindow : Window {
             this.ghvGrafico.Text = "";
             this.pgbAvanzamentoMusica.Title = "00:00" + " - " + "00:00";
             this.pgbAvanzamentoMusica.Fraction = 0;
-            Remove(lblSTOP);
+            Remove(lblInPausa);
             Remove(lblLooping);
         }
     }
