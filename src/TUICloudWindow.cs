@@ -1029,7 +1029,7 @@ class TUICloudWindow : Window {
                 GeneraErrore("Errore: Il file aperto non è una scaletta valida. E' un file .json?");
                 return;
             }
-            string filePath = FilePathParser.ConvertiFiletype(openDialog.FilePaths[0]);
+            string filePath = FilePathParser.ConvertiFilepath(openDialog.FilePaths[0]);
             string testoLetto = File.ReadAllText(filePath);
 
             // An empty file leaves the current playlist unchanged.

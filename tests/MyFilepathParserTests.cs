@@ -11,9 +11,9 @@ public class MyFilepathParserTests
     }
 
     [Fact]
-    public void ConvertiFiletype_KeepsLinuxPathsAndTurnsWindowsPathsIntoThem()
+    public void ConvertiFilepath_KeepsLinuxPathsAndTurnsWindowsPathsIntoThem()
     {
-        Assert.Equal("/tmp/serata.json", parser.ConvertiFiletype("/tmp/serata.json"));
-        Assert.Equal("/music/serata.json", parser.ConvertiFiletype(@"C:\music\serata.json"));
+        Assert.Equal("/tmp/serata.json", parser.ConvertiFilepath("/tmp/serata.json"));
+        Assert.Equal("/music/serata.json", parser.ConvertiFilepath(@"C:\music\serata.json"));
     }
 }

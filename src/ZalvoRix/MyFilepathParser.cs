@@ -2,7 +2,7 @@ namespace ZalvoRix;
 
 public class MyFilepathParser()
 {
-    public string ConvertiFiletype(string path)
+    public string ConvertiFilepath(string path)
     {
         var final = path;
         if (OperatingSystem.IsWindows())
