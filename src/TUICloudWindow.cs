@@ -1010,7 +1010,7 @@ class TUICloudWindow : Window {
     void ApriScaletta()
     {
         Playlist scalettaLetta = new Playlist();
-        ObservableCollection<string> titoliDaReturnare = new ObservableCollection<string>();
+        ObservableCollection<string> titoliLetti = new ObservableCollection<string>();
 
         var openDialog = new OpenDialog
         {
@@ -1053,7 +1053,7 @@ class TUICloudWindow : Window {
                     Song canzone = System.Text.Json.JsonSerializer.Deserialize<Song>(songNode);
                 
                     scalettaLetta.AddSong(canzone);
-                    titoliDaReturnare.Add(canzone.Titolo);
+                    titoliLetti.Add(canzone.Titolo);
                 }
             }
             catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException or NullReferenceException)
@@ -1065,7 +1065,7 @@ class TUICloudWindow : Window {
             }
 
             // Both lists are replaced together, so index-based operations stay aligned.
-            this.ScalettaAttuale = titoliDaReturnare;
+            this.ScalettaAttuale = titoliLetti;
             this.ScalettaMusicale = scalettaLetta;
             this.lstListaBrani.SetSource(ScalettaAttuale);
             this.lblTitoloPlaylist.Text = this._titoloScaletta;
@@ -1081,11 +1081,11 @@ class TUICloudWindow : Window {
         // view wraps them inside its border, so the count only sets how much of the panel gets
         // filled.
         char[] stringa = new char[468];
-        Random rendinaCasuale = new Random();
+        Random generatoreCasuale = new Random();
 
         for (int i = 0; i < stringa.Length; i++)
         {
-            stringa[i] = caratteri[rendinaCasuale.Next(caratteri.Length)];
+            stringa[i] = caratteri[generatoreCasuale.Next(caratteri.Length)];
         }
         return new string(stringa);
     }

@@ -283,7 +283,7 @@ public class Playlist
             (songs[i], songs[j]) = (songs[j], songs[i]);
         }
 
-        var playlistShiffled = new Playlist();
+        var playlistShuffled = new Playlist();
 
         foreach (var canzone in songs)
         {
@@ -291,10 +291,10 @@ public class Playlist
             // list and this list's chain is broken.
             canzone.Next = null;
             canzone.Prev = null;
-            playlistShiffled.AddLast(canzone);
+            playlistShuffled.AddLast(canzone);
         }
 
-        return playlistShiffled;
+        return playlistShuffled;
     }
 
     public string[] DisplayList()
