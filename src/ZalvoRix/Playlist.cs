@@ -74,11 +74,8 @@ public class Playlist
     {
         // Matching is by title only, so the first song with that title is removed and later
         // duplicates stay.
-        var curr = new Song(title);
-
-
         for (var tmp = head; tmp != null; tmp = tmp.Next)
-            if (tmp.Titolo == curr.Titolo) //la canzone è stata trovata
+            if (tmp.Titolo == title) //la canzone è stata trovata
             {
                 if (tmp.Prev != null) tmp.Prev.Next = tmp.Next;
                 else head = tmp.Next;
@@ -168,11 +165,9 @@ public class Playlist
 
     public bool FindPlayPrev(string titolo)
     {
-        // The lookup Song exists only for its title; the first matching title decides.
-        var tmp = new Song(titolo);
-
+        // The first matching title decides.
         for (var curr = head; curr != null; curr = curr.Next)
-            if (curr.Titolo == tmp.Titolo)
+            if (curr.Titolo == titolo)
                 return curr.Prev != null;
 
         return false;
@@ -180,10 +175,8 @@ public class Playlist
 
     public string? PlayPrev(string titolo)
     {
-        var tmp = new Song(titolo);
-
         for (var curr = head; curr != null; curr = curr.Next)
-            if (curr.Titolo == tmp.Titolo)
+            if (curr.Titolo == titolo)
             {
                 if (curr.Prev != null)
                     return curr.Prev.Percorso;
@@ -196,10 +189,8 @@ public class Playlist
 
     public bool FindPlayNext(string titolo)
     {
-        var tmp = new Song(titolo);
-
         for (var curr = head; curr != null; curr = curr.Next)
-            if (curr.Titolo == tmp.Titolo)
+            if (curr.Titolo == titolo)
                 return curr.Next != null;
 
         return false;
@@ -207,10 +198,8 @@ public class Playlist
 
     public string? PlayNext(string titolo)
     {
-        var tmp = new Song(titolo);
-
         for (var curr = head; curr != null; curr = curr.Next)
-            if (curr.Titolo == tmp.Titolo)
+            if (curr.Titolo == titolo)
             {
                 if (curr.Next != null)
                     return curr.Next.Percorso;

@@ -31,7 +31,7 @@ public class Song
     }
 
     /// <summary>
-    /// Leaves Percorso null despite its non-nullable type; used as a title-only lookup key.
+    /// Leaves Percorso null despite its non-nullable type.
     /// </summary>
     public Song(string titolo)
     {
