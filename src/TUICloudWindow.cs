@@ -629,8 +629,7 @@ class TUICloudWindow : Window {
         //controllo se ho una canzone successiva e se ce l'ho la apro
         if (ScalettaMusicale.FindPlayNext(_titoloCanzone))
         {
-            string x = ScalettaMusicale.PlayNext(_titoloCanzone);
-            RiproduciBranoSalvato(x);
+            RiproduciBranoSalvato(ScalettaMusicale.PlayNext(_titoloCanzone));
         }
     }
 
@@ -639,8 +638,7 @@ class TUICloudWindow : Window {
         //controllo se ho una canzone precedente e se ce l'ho la apro
          if (ScalettaMusicale.FindPlayPrev(_titoloCanzone))
         {
-            string x = ScalettaMusicale.PlayPrev(_titoloCanzone);
-            RiproduciBranoSalvato(x);
+            RiproduciBranoSalvato(ScalettaMusicale.PlayPrev(_titoloCanzone));
         }
     }
 
@@ -840,7 +838,7 @@ class TUICloudWindow : Window {
     /// </summary>
     void AggiornaListaBrani(Playlist nuovaPlaylist)
     {
-        string[] listaBrani = nuovaPlaylist.DisplayList().ToArray();
+        string[] listaBrani = nuovaPlaylist.DisplayList();
         ScalettaMusicale = nuovaPlaylist;
         // The same collection instance is cleared and refilled, so the ListView already bound to
         // it does not need SetSource again.
