@@ -462,16 +462,8 @@ class TUICloudWindow : Window {
         if (openDialog.FilePaths.Count > 0)
         {
             _percorsoFile = openDialog.FilePaths[0];
-            try
-            {
-                // A path typed in the dialog may name no file: it joins no list.
-                if (!RiproduciBranoSalvato(_percorsoFile)) return;
-            }
-            catch (Exception e) when (e is TagLib.UnsupportedFormatException or TagLib.CorruptFileException)
-            {
-                GeneraErrore("Errore: il file scelto non è un brano .mp3, .wav o .m4a.");
-                return;
-            }
+            // A path typed in the dialog may name no file, or a file that is not audio: it joins no list.
+            if (!RiproduciBranoSalvato(_percorsoFile)) return;
             // This must run after RiproduciBranoSalvato, because that call fills _titoloCanzone,
             // _nomeArtista and _tempoDurata from the file's tags. The new Song is built from those
             // values.
@@ -513,9 +505,20 @@ class TUICloudWindow : Window {
             return false;
         }
 
+        TagLib.File audioFile;
+        try
+        {
+            audioFile = TagLib.File.Create(percorso);
+        }
+        catch (Exception e) when (e is TagLib.UnsupportedFormatException or TagLib.CorruptFileException)
+        {
+            GeneraErrore("Errore: il file scelto non è un brano .mp3, .wav o .m4a.");
+            return false;
+        }
+
         this.fileStream = File.OpenRead(percorso);
 
-        using (var audioFile = TagLib.File.Create(percorso))
+        using (audioFile)
         {
             // The decoder is asked for float samples at the file's own channels and rate, as the
             // player mixes floats whatever the file holds.
