@@ -140,17 +140,11 @@ public class Playlist
             curr.Next = canzone2;
         }
 
-        curr = head;
-
-        // Second pass finds canzone2 and links it to canzone1's neighbours, which leaves the list.
-        for (; curr != canzone2; curr = curr!.Next)
-        {
-        }
-
-        curr.Next = canzone1.Next;
-        curr.Prev = canzone1.Prev;
-        if (curr.Next != null) curr.Next.Prev = curr;
-        else tail = curr;
+        // canzone2 takes canzone1's neighbours, which leaves the list.
+        canzone2.Next = canzone1.Next;
+        canzone2.Prev = canzone1.Prev;
+        if (canzone2.Next != null) canzone2.Next.Prev = canzone2;
+        else tail = canzone2;
     }
 
     //RICERCA TITOLI
